@@ -1,0 +1,10 @@
+namespace Ixtarex.Engine
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class NativeMorphemeDll
+    {
+
+    }
+}
