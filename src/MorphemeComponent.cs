@@ -1,4 +1,3 @@
-using Ixtarex.Sequences;
 using Ixtarex.Templates;
 using Ixtarex.Util;
 using System;
@@ -180,6 +179,7 @@ namespace Ixtarex.Engine
             }
 
             UpdateEvents();
+            UpdateBroadcastedMessages();
             MorphemeUpdateEndEvent?.Invoke(this, EventArgs.Empty);
         }
 

@@ -8,8 +8,6 @@
 using System;
 using System.Runtime.InteropServices;
 using Ixtarex;
-using Ixtarex.Serialization;
-using Ixtarex.Serialization.JSON;
 using Ixtarex.Templates;
 
 namespace Ixtarex.Engine {
