@@ -23,8 +23,13 @@ namespace Ixtarex.Engine
         static readonly List<Component> globalComponents = new List<Component>();
         static readonly WorldContext context = new WorldContext();
 
+        static int worldGeneration = 1;
+
+        /// <summary>
+        /// The world generation this thread raised ThreadInit for; a new world initialises it again.
+        /// </summary>
         [ThreadStatic]
-        static bool threadInitialized;
+        static int threadGeneration;
 
         public static GameObject Root { get; private set; } = new GameObject("Root", null);
 
@@ -58,9 +63,9 @@ namespace Ixtarex.Engine
         {
             return Task.Run(() =>
             {
-                if (!threadInitialized)
+                if (threadGeneration != worldGeneration)
                 {
-                    threadInitialized = true;
+                    threadGeneration = worldGeneration;
                     ThreadInit?.Invoke();
                 }
                 action();
@@ -125,6 +130,7 @@ namespace Ixtarex.Engine
             DestroyComponents(globals);
             context.RunPosted();
             Root = new GameObject("Root", null);
+            worldGeneration++;
         }
 
         static List<Component> AllComponents()
