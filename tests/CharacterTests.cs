@@ -69,13 +69,18 @@ namespace Ixtarex.Engine.Tests
             morphemes[0].MorphemeUpdateEndEvent += (s, e) => order.Add("End");
             int physicsSteps = 0;
             System.StartMorphemeUpdateEvent += (s, e) => physicsSteps++;
+            var initializedThreads = new List<int>();
+            Action threadInit = () => initializedThreads.Add(Thread.CurrentThread.ManagedThreadId);
+            World.ThreadInit += threadInit;
 
             World.Step(0.1f);
+            World.ThreadInit -= threadInit;
 
             Assert.Equal(new[] { 0, 1, 0 }, morphemes.Select(m => m.morphemeThreadIdx));
             Assert.Null(System.RegisterMorpheme(morphemes[0]));
             Assert.Equal(Thread.CurrentThread.ManagedThreadId, threads[0]);
-            Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, threads[1]);
+            // Bucket 1 ran as a World task, which may be run inline by the waiting thread.
+            Assert.Contains(threads[1], initializedThreads);
             Assert.DoesNotContain("never called ThreadInit", Log);
             Assert.Equal(new[] { "Begin", "Bones", "End" }, order);
 
