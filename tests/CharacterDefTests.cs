@@ -61,6 +61,7 @@ namespace Ixtarex.Engine.Tests
             Assert.False(def.Predict("Root", "Speed", "Hero", data));
             Assert.False(def.Predict("Run", "Speed", "Villain", data));
             Assert.Equal(8, data.GetFloat(0));
+            Assert.Equal(4, AddMorpheme(Character()).GetAnimationSpeed(4, "Speed"));
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace Ixtarex.Engine
 
         public string Name { get; }
 
-        public GameObject Parent { get; private set; }
+        GameObject Parent { get; set; }
 
         internal IEnumerable<GameObject> Children => children;
 
