@@ -87,6 +87,13 @@ struct Definition
                 return &message;
         return nullptr;
     }
+    int NodeId(const char* name) const
+    {
+        for (auto& node : nodes)
+            if (name && node.name == name)
+                return node.id;
+        return -1;
+    }
     int RigIndex(const char* name) const
     {
         for (size_t i = 0; i < rigs.size(); ++i)
@@ -477,13 +484,7 @@ EXPORT void CharacterDef_LoadAnimations_private(void* self, const char* director
     }
 }
 
-EXPORT int CharacterDef_GetNodeIDFromNodeName(void* self, const char* nodeName)
-{
-    for (auto& node : ((CharacterDefHandle*)self)->def->nodes)
-        if (nodeName && node.name == nodeName)
-            return node.id;
-    return -1;
-}
+EXPORT int CharacterDef_GetNodeIDFromNodeName(void* self, const char* nodeName) { return ((CharacterDefHandle*)self)->def->NodeId(nodeName); }
 
 EXPORT void* CharacterDef_GetPhysicsRigDef_private(void* self, const char* rigName)
 {
@@ -626,11 +627,7 @@ EXPORT const char* MorphemeComponent_GetAnimSetName(void* self, int index)
     return c.def && index >= 0 && index < (int)c.def->animSets.size() ? c.def->animSets[index].c_str() : nullptr;
 }
 
-EXPORT int MorphemeComponent_GetNodeIDFromNodeName(void* self, const char* nodeName)
-{
-    CharacterDefHandle handle{CHARACTER.def};
-    return handle.def ? CharacterDef_GetNodeIDFromNodeName(&handle, nodeName) : -1;
-}
+EXPORT int MorphemeComponent_GetNodeIDFromNodeName(void* self, const char* nodeName) { return CHARACTER.def ? CHARACTER.def->NodeId(nodeName) : -1; }
 
 EXPORT int MorphemeComponent_GetNodeIDsFromTagName_private(void* self, const char* tagName, int* nodeIds)
 {
@@ -650,8 +647,9 @@ EXPORT int MorphemeComponent_GetNodeIDsFromTagName_private(void* self, const cha
 
 EXPORT int MorphemeComponent_GetNodeIDFromTagName(void* self, const char* tagName)
 {
-    int first = -1;
-    return MorphemeComponent_GetNodeIDsFromTagName_private(self, tagName, nullptr) > 0 && MorphemeComponent_GetNodeIDsFromTagName_private(self, tagName, &first) ? first : -1;
+    std::vector<int> nodeIds(MorphemeComponent_GetNodeIDsFromTagName_private(self, tagName, nullptr));
+    MorphemeComponent_GetNodeIDsFromTagName_private(self, tagName, nodeIds.data());
+    return nodeIds.empty() ? -1 : nodeIds[0];
 }
 
 EXPORT const char* MorphemeComponent_GetNodeNameFromNodeID(void* self, int nodeId)
