@@ -207,6 +207,15 @@ bool Numbers(const std::vector<std::string>& fields, size_t from, size_t count, 
     return true;
 }
 
+// A record's numbers read as one of the float structures above.
+template <typename T>
+T As(const float* numbers)
+{
+    T value;
+    memcpy(&value, numbers, sizeof value);
+    return value;
+}
+
 int NameId(std::vector<std::string>& table, const std::string& name)
 {
     for (size_t i = 0; i < table.size(); ++i)
@@ -227,7 +236,7 @@ Definition* ParseNetwork(const char* text, size_t size)
         if (word == "rig" && f.size() >= 2)
             def->rigs.push_back(Rig{f[1], {}});
         else if (word == "bone" && !def->rigs.empty() && Numbers(f, 2, 10, n))
-            def->rigs.back().bones.push_back(Bone{f[1], *(Xform*)n});
+            def->rigs.back().bones.push_back(Bone{f[1], As<Xform>(n)});
         else if (word == "node" && Numbers(f, 1, 2, n) && f.size() >= 4 && n[0] >= 0 && n[0] < 65536)
             def->nodes.push_back(Node{(int)n[0], (int)n[1], f[3], std::vector<std::string>(f.begin() + 4, f.end())});
         else if (word == "anim" && Numbers(f, 1, 1, n) && f.size() >= 3)
@@ -239,13 +248,13 @@ Definition* ParseNetwork(const char* text, size_t size)
         else if (word == "physicsrig" && f.size() >= 2)
             physicsRig = &def->physicsRigs[f[1]];
         else if (word == "part" && physicsRig && Numbers(f, 2, 10, n))
-            physicsRig->parts.push_back(PhysicsPart{f[1], *(Xform*)n, {}, {}});
+            physicsRig->parts.push_back(PhysicsPart{f[1], As<Xform>(n), {}, {}});
         else if (word == "capsule" && physicsRig && !physicsRig->parts.empty() && Numbers(f, 1, 12, n))
-            physicsRig->parts.back().capsules.push_back(CapsuleShape{*(Xform*)n, n[10], n[11]});
+            physicsRig->parts.back().capsules.push_back(CapsuleShape{As<Xform>(n), n[10], n[11]});
         else if (word == "box" && physicsRig && !physicsRig->parts.empty() && Numbers(f, 1, 13, n))
-            physicsRig->parts.back().boxes.push_back(BoxShape{*(Xform*)n, Vec3{n[10], n[11], n[12]}});
+            physicsRig->parts.back().boxes.push_back(BoxShape{As<Xform>(n), Vec3{n[10], n[11], n[12]}});
         else if (word == "joint" && physicsRig && Numbers(f, 2, 17, n))
-            physicsRig->joints.push_back(PhysicsJoint{f[1], *(JointData*)n});
+            physicsRig->joints.push_back(PhysicsJoint{f[1], As<JointData>(n)});
         else
             return nullptr;
     }
