@@ -246,11 +246,11 @@ namespace Ixtarex.Engine
         }
 
         /// <summary>
-        /// The finalizer is empty, so an instance that is never disposed does not destruct its
-        /// native object.
+        /// An instance that is never disposed destructs its native object when it is finalized.
         /// </summary>
         ~CharacterDef()
         {
+            Dispose2(false);
         }
 
         protected virtual void ConstructNative(IntPtr characterDef)

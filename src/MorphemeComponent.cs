@@ -752,6 +752,7 @@ namespace Ixtarex.Engine
 
         ~MorphemeComponent()
         {
+            Dispose2(false);
         }
 
         protected virtual void ConstructNative(IntPtr morphemeSystem)

@@ -68,6 +68,7 @@ namespace Ixtarex.Engine {
 		}
 		
 		~MorphemeSystemComponent() {
+			Dispose2(false);
 		}
 		
 		bool disposed = false;

@@ -66,8 +66,8 @@ namespace Ixtarex.Engine
             base.OnDestroy();
 
 
-            // Release all networks
-            World.Context.Post(x =>
+            // Release all networks, waiting for it so Morpheme is deinitialized only after them
+            World.Context.Send(x =>
             {
                 lock (networks)
                 {

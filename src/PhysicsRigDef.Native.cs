@@ -140,6 +140,7 @@ namespace Ixtarex.Engine
 
         ~PhysicsRigDef()
         {
+            Dispose2(false);
         }
         #endregion// handle
 

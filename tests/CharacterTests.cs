@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Ixtarex.Util;
 using Xunit;
@@ -233,9 +234,29 @@ namespace Ixtarex.Engine.Tests
             Assert.Equal(new[] { "LeftFoot" }, discrete);
         }
 
+        class DestroyableSystem : MorphemeSystemComponent
+        {
+            public void DestroyNow() => OnDestroy();
+        }
+
+        class CollectedMorpheme : MorphemeComponent
+        {
+            public static bool Finalized;
+
+            protected override void Dispose2(bool disposing)
+            {
+                Finalized |= !disposing;
+                base.Dispose2(disposing);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void DropMorpheme() => new CollectedMorpheme();
+
         [Fact]
         public void TearDownReleasesEverything()
         {
+            World.GetGlobalComponent<DestroyableSystem>();
             var character = Character();
             var morpheme = AddMorpheme(character);
             var system = System;
@@ -248,6 +269,17 @@ namespace Ixtarex.Engine.Tests
             Assert.False(morpheme.IsRegistered);
             Assert.Throws<ObjectDisposedException>(() => morpheme.GetBoneName(0));
             Assert.Contains("Failed to call MorphemeComponent_GetBoneName. MorphemeComponent is disposed.", Log);
+
+            // A component that is collected undisposed still releases its native character.
+            DropMorpheme();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.True(CollectedMorpheme.Finalized);
+
+            // Networks are released before Morpheme is deinitialized.
+            ((DestroyableSystem)system).DestroyNow();
+            Assert.False(system.IsInitialized());
+            Assert.Throws<ObjectDisposedException>(() => def.GetRigIndex("Hero"));
 
             World.Shutdown();
 
