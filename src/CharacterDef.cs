@@ -35,32 +35,32 @@ namespace Ixtarex.Engine
         IntPtr self;
         bool disposed;
 
-        [DllImport("nativemorpheme", EntryPoint = "CharacterDef_Destruct", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeMorpheme.DllName, EntryPoint = "CharacterDef_Destruct", CallingConvention = CallingConvention.Cdecl)]
         static extern void CharacterDef_Destruct(IntPtr self);
 
-        [DllImport("nativemorpheme", EntryPoint = "CharacterDef_Construct", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeMorpheme.DllName, EntryPoint = "CharacterDef_Construct", CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr CharacterDef_Construct(IntPtr characterDef);
 
-        [DllImport("nativemorpheme", EntryPoint = "CharacterDef_GetRigIndex", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeMorpheme.DllName, EntryPoint = "CharacterDef_GetRigIndex", CallingConvention = CallingConvention.Cdecl)]
         static extern int CharacterDef_GetRigIndex(IntPtr self, string rigName);
 
-        [DllImport("nativemorpheme", EntryPoint = "CharacterDef_GetPhysicsRigDef_private", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeMorpheme.DllName, EntryPoint = "CharacterDef_GetPhysicsRigDef_private", CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr CharacterDef_GetPhysicsRigDef_private(IntPtr self, string rigName);
 
-        [DllImport("nativemorpheme", EntryPoint = "CharacterDef_LoadAnimations_private", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeMorpheme.DllName, EntryPoint = "CharacterDef_LoadAnimations_private", CallingConvention = CallingConvention.Cdecl)]
         static extern void CharacterDef_LoadAnimations_private(IntPtr self, string animFilesDirectory);
 
-        [DllImport("nativemorpheme", EntryPoint = "CharacterDef_GetNodeIDFromNodeName", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeMorpheme.DllName, EntryPoint = "CharacterDef_GetNodeIDFromNodeName", CallingConvention = CallingConvention.Cdecl)]
         static extern int CharacterDef_GetNodeIDFromNodeName(IntPtr self, string nodeName);
 
-        [DllImport("nativemorpheme", EntryPoint = "CharacterDef_Prediction_private", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeMorpheme.DllName, EntryPoint = "CharacterDef_Prediction_private", CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.U1)]
         static extern bool CharacterDef_Prediction_private(IntPtr self, int nodeId, string modelName, string rigName, IntPtr dataTypeArray, IntPtr dataArray, int numberOfDataEntries);
 
-        [DllImport("nativemorpheme", EntryPoint = "CharacterDef_SetNativeCallbacks", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeMorpheme.DllName, EntryPoint = "CharacterDef_SetNativeCallbacks", CallingConvention = CallingConvention.Cdecl)]
         static extern void CharacterDef_SetNativeCallbacks(OpenAnimFileFunc openAnimFileFunc, GetAnimFileSizeFunc getAnimFileSizeFunc, GetAnimFileFunc getAnimFileFunc, CloseAnimFileFunc closeAnimFileFunc);
 
-        [DllImport("nativemorpheme", EntryPoint = "CharacterDef_CreateCharacterDef_private", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NativeMorpheme.DllName, EntryPoint = "CharacterDef_CreateCharacterDef_private", CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr CharacterDef_CreateCharacterDef_private(IntPtr bundle, int bundleSize, string filepath);
 
         /// <summary>

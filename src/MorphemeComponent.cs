@@ -1122,7 +1122,7 @@ namespace Ixtarex.Engine
         #endregion // Native calls
 
         #region Native imports
-        private const string NativeLibrary = "nativemorpheme";
+        private const string NativeLibrary = NativeMorpheme.DllName;
 
         [DllImport(NativeLibrary, CallingConvention = CallingConvention.Cdecl)]
         private static extern void MorphemeComponent_Destruct(IntPtr self);

@@ -182,53 +182,53 @@ namespace Ixtarex.Engine {
 			MorphemeSystemComponent_PostSimulationPhysics(__self, timestep);
 		}
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_Destruct")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_Destruct")]
 		private static extern void MorphemeSystemComponent_Destruct(IntPtr self);
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_Construct")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_Construct")]
 		private static extern IntPtr MorphemeSystemComponent_Construct();
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_SetNativeCallbacks")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_SetNativeCallbacks")]
 		private static extern void MorphemeSystemComponent_SetNativeCallbacks( BeginProfilingFunc beginProfilingFunc, EndProfilingFunc endProfilingFunc, LogWarningFunc logWarningFunc );
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_SystemInit")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_SystemInit")]
 		private static extern void MorphemeSystemComponent_SystemInit();
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_SystemQuit")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_SystemQuit")]
 		private static extern void MorphemeSystemComponent_SystemQuit();
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_ThreadInit")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_ThreadInit")]
 		private static extern void MorphemeSystemComponent_ThreadInit();
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_ThreadQuit")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_ThreadQuit")]
 		private static extern void MorphemeSystemComponent_ThreadQuit();
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_Initialize_private")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_Initialize_private")]
 		private static extern void MorphemeSystemComponent_Initialize_private( IntPtr self, IntPtr havokWorld, IntPtr heapAllocator );
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_DeInitialize_private")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_DeInitialize_private")]
 		private static extern void MorphemeSystemComponent_DeInitialize_private( IntPtr self );
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_ResetMem")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_ResetMem")]
 		private static extern void MorphemeSystemComponent_ResetMem( IntPtr self );
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_GetMorphemeThreadCount")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_GetMorphemeThreadCount")]
 		private static extern int MorphemeSystemComponent_GetMorphemeThreadCount();
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_SetMorphemeThreadCount")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_SetMorphemeThreadCount")]
 		private static extern void MorphemeSystemComponent_SetMorphemeThreadCount( int threadCount );
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_IsInitialized")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_IsInitialized")]
 		[return: MarshalAs(UnmanagedType.U1)]
 		private static extern bool MorphemeSystemComponent_IsInitialized( IntPtr self );
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_GetFormatedNetworkFilename")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_GetFormatedNetworkFilename")]
 		private static extern IntPtr MorphemeSystemComponent_GetFormatedNetworkFilename( IntPtr self );
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_PreSimulationPhysics")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_PreSimulationPhysics")]
 		private static extern void MorphemeSystemComponent_PreSimulationPhysics( IntPtr self, float timestep );
 		
-		[DllImport("nativemorpheme", CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_PostSimulationPhysics")]
+		[DllImport(NativeMorpheme.DllName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "MorphemeSystemComponent_PostSimulationPhysics")]
 		private static extern void MorphemeSystemComponent_PostSimulationPhysics( IntPtr self, float timestep );
 		
 		/// <summary>

@@ -3,8 +3,7 @@ namespace Ixtarex.Engine
     static class NativeMorpheme
     {
         /// <summary>
-        /// Must equal the library name written literally in each DllImport, since those attributes
-        /// repeat the string rather than use this constant.
+        /// The native library every DllImport of the module loads.
         /// </summary>
         public const string DllName = "nativemorpheme";
     }

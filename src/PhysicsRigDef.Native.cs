@@ -15,52 +15,52 @@ namespace Ixtarex.Engine
         /// </summary>
         bool disposed;
         
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern void PhysicsRigDef_Destruct(System.IntPtr self);
         
         /// <summary>
         /// Takes an existing native rig pointer and returns the native object this wrapper then
         /// holds in self.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern System.IntPtr PhysicsRigDef_Construct(System.IntPtr physicsRigDef);
         
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern int PhysicsRigDef_GetNumberOfBones(System.IntPtr self);
         
         /// <summary>
         /// Returns a pointer to an ANSI string held on the native side. It is copied into a managed
         /// string and never freed here.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern System.IntPtr PhysicsRigDef_GetBoneName_private(System.IntPtr self, int boneIndex);
         
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern Transform PhysicsRigDef_GetBoneTransform_private(System.IntPtr self, int boneIndex);
         
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern int PhysicsRigDef_GetNumberOfCapsuleShapes(System.IntPtr self, int boneIndex);
         
         /// <summary>
         /// Writes its result into the memory at ret, so the managed CapsuleShape layout must match
         /// the native one field for field.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern void PhysicsRigDef_GetCapsule(System.IntPtr self, int boneIndex, int capsuleIndex, System.IntPtr ret);
         
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern int PhysicsRigDef_GetNumberOfBoxShapes(System.IntPtr self, int boneIndex);
         
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern unsafe void PhysicsRigDef_GetBox(System.IntPtr self, int boneIndex, int boxIndex, System.IntPtr ret);
         
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern int PhysicsRigDef_GetNumberOfJoints(System.IntPtr self);
         
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern System.IntPtr PhysicsRigDef_GetJointName_private(System.IntPtr self, int jointIndex);
         
-        [System.Runtime.InteropServices.DllImport("nativemorpheme", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern void PhysicsRigDef_GetJointData_private(System.IntPtr self, int jointIndex, System.IntPtr ret);
         
         /// <summary>
