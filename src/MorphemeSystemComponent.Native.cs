@@ -104,7 +104,7 @@ namespace Ixtarex.Engine {
 		protected void Initialize_private( IntPtr havokWorld, IntPtr heapAllocator ) {
 			// Every instance call checks the pointer first and logs and throws
 			// ObjectDisposedException once it has been released.
-			IntPtr __self = __self = ((INativeReference)this).Self;
+			IntPtr __self = ((INativeReference)this).Self;
 			if (__self == IntPtr.Zero) {
 				Log.Error("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_Initialize_private. MorphemeSystemComponent is disposed.", new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_Initialize_private. MorphemeSystemComponent is disposed."));
 				throw new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_Initialize_private. MorphemeSystemComponent is disposed.");
@@ -113,7 +113,7 @@ namespace Ixtarex.Engine {
 		}
 		
 		protected void DeInitialize_private() {
-			IntPtr __self = __self = ((INativeReference)this).Self;
+			IntPtr __self = ((INativeReference)this).Self;
 			if (__self == IntPtr.Zero) {
 				Log.Error("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_DeInitialize_private. MorphemeSystemComponent is disposed.", new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_DeInitialize_private. MorphemeSystemComponent is disposed."));
 				throw new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_DeInitialize_private. MorphemeSystemComponent is disposed.");
@@ -122,7 +122,7 @@ namespace Ixtarex.Engine {
 		}
 		
 		public void ResetMem() {
-			IntPtr __self = __self = ((INativeReference)this).Self;
+			IntPtr __self = ((INativeReference)this).Self;
 			if (__self == IntPtr.Zero) {
 				Log.Error("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_ResetMem. MorphemeSystemComponent is disposed.", new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_ResetMem. MorphemeSystemComponent is disposed."));
 				throw new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_ResetMem. MorphemeSystemComponent is disposed.");
@@ -135,8 +135,7 @@ namespace Ixtarex.Engine {
 		/// </summary>
 		static public int MorphemeThreadCount {
 			get {
-				int returnValue = MorphemeSystemComponent_GetMorphemeThreadCount();
-				return returnValue;
+				return MorphemeSystemComponent_GetMorphemeThreadCount();
 			}
 			set {
 				MorphemeSystemComponent_SetMorphemeThreadCount(value);
@@ -144,28 +143,26 @@ namespace Ixtarex.Engine {
 		}
 		
 		public bool IsInitialized() {
-			IntPtr __self = __self = ((INativeReference)this).Self;
+			IntPtr __self = ((INativeReference)this).Self;
 			if (__self == IntPtr.Zero) {
 				Log.Error("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_IsInitialized. MorphemeSystemComponent is disposed.", new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_IsInitialized. MorphemeSystemComponent is disposed."));
 				throw new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_IsInitialized. MorphemeSystemComponent is disposed.");
 			}
-			bool returnValue = MorphemeSystemComponent_IsInitialized(__self);
-			return returnValue;
+			return MorphemeSystemComponent_IsInitialized(__self);
 		}
 		
 		public string GetFormatedNetworkFilename() {
-			IntPtr __self = __self = ((INativeReference)this).Self;
+			IntPtr __self = ((INativeReference)this).Self;
 			if (__self == IntPtr.Zero) {
 				Log.Error("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_GetFormatedNetworkFilename. MorphemeSystemComponent is disposed.", new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_GetFormatedNetworkFilename. MorphemeSystemComponent is disposed."));
 				throw new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_GetFormatedNetworkFilename. MorphemeSystemComponent is disposed.");
 			}
 			// The returned native string is copied as ANSI text.
-			string returnValue = Marshal.PtrToStringAnsi(MorphemeSystemComponent_GetFormatedNetworkFilename(__self));
-			return returnValue;
+			return Marshal.PtrToStringAnsi(MorphemeSystemComponent_GetFormatedNetworkFilename(__self));
 		}
 		
 		public void PreSimulationPhysics( float timestep ) {
-			IntPtr __self = __self = ((INativeReference)this).Self;
+			IntPtr __self = ((INativeReference)this).Self;
 			if (__self == IntPtr.Zero) {
 				Log.Error("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_PreSimulationPhysics. MorphemeSystemComponent is disposed.", new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_PreSimulationPhysics. MorphemeSystemComponent is disposed."));
 				throw new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_PreSimulationPhysics. MorphemeSystemComponent is disposed.");
@@ -174,7 +171,7 @@ namespace Ixtarex.Engine {
 		}
 		
 		public void PostSimulationPhysics( float timestep ) {
-			IntPtr __self = __self = ((INativeReference)this).Self;
+			IntPtr __self = ((INativeReference)this).Self;
 			if (__self == IntPtr.Zero) {
 				Log.Error("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_PostSimulationPhysics. MorphemeSystemComponent is disposed.", new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_PostSimulationPhysics. MorphemeSystemComponent is disposed."));
 				throw new ObjectDisposedException("MorphemeSystemComponent", "Failed to call MorphemeSystemComponent_PostSimulationPhysics. MorphemeSystemComponent is disposed.");

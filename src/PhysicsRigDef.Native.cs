@@ -52,7 +52,7 @@ namespace Ixtarex.Engine
         static extern int PhysicsRigDef_GetNumberOfBoxShapes(System.IntPtr self, int boneIndex);
         
         [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        static extern unsafe void PhysicsRigDef_GetBox(System.IntPtr self, int boneIndex, int boxIndex, System.IntPtr ret);
+        static extern void PhysicsRigDef_GetBox(System.IntPtr self, int boneIndex, int boxIndex, System.IntPtr ret);
         
         [System.Runtime.InteropServices.DllImport(NativeMorpheme.DllName, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern int PhysicsRigDef_GetNumberOfJoints(System.IntPtr self);
@@ -226,8 +226,7 @@ namespace Ixtarex.Engine
             CapsuleShape ret = default(CapsuleShape);
             unsafe
             {
-                var ret_unsafePtr = new IntPtr(&ret);
-                PhysicsRigDef_GetCapsule(_self, boneIndex, capsuleIndex, ret_unsafePtr);
+                PhysicsRigDef_GetCapsule(_self, boneIndex, capsuleIndex, new IntPtr(&ret));
             }
             return ret;
         }
@@ -255,8 +254,7 @@ namespace Ixtarex.Engine
             BoxShape ret = default(BoxShape);
             unsafe
             {
-                var ret_unsafePtr = new IntPtr(&ret);
-                PhysicsRigDef_GetBox(_self, boneIndex, boxIndex, ret_unsafePtr);
+                PhysicsRigDef_GetBox(_self, boneIndex, boxIndex, new IntPtr(&ret));
             }
             return ret;
         }
@@ -295,8 +293,7 @@ namespace Ixtarex.Engine
             JointData ret = default(JointData);
             unsafe
             {
-                var ret_unsafePtr = new IntPtr(&ret);
-                PhysicsRigDef_GetJointData_private(_self, jointIndex, ret_unsafePtr);
+                PhysicsRigDef_GetJointData_private(_self, jointIndex, new IntPtr(&ret));
             }
             return ret;
         }
