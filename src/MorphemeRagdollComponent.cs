@@ -49,9 +49,8 @@ namespace Ixtarex.Engine
                     {
                         // This allows to support case when bone has multiple colliders / rbs / boxes /capsules
                         // and is not recommended to use colliders WITHOUT rigidBodies
-                        foreach (PhysicsRigDef.CapsuleShape capsule in physicsBone.Capsules)
+                        foreach (PhysicsRigDef.CapsuleShape shape in physicsBone.Capsules)
                         {
-                            PhysicsRigDef.CapsuleShape shape = capsule;
                             // Capsule endpoints start on the local Y axis, half the height each
                             // side of the centre, then get scale, rotation and translation in that
                             // order. For height 2 with identity rotation and translation (0,1,0),
@@ -65,7 +64,7 @@ namespace Ixtarex.Engine
                             p1 = shape.transform.Rotation * p1;
                             p1 = p1 + shape.transform.Translation;
 
-                            CapsuleColliderComponent capsuleCollider = boneGameObject.AddComponent<CapsuleColliderComponent>(p0, p1, capsule.radius);
+                            CapsuleColliderComponent capsuleCollider = boneGameObject.AddComponent<CapsuleColliderComponent>(p0, p1, shape.radius);
                             // Generated colliders and bodies are not saved, because they are
                             // rebuilt from the rig on each creation.
                             capsuleCollider.CanSave = false;
@@ -80,19 +79,17 @@ namespace Ixtarex.Engine
                             rigidBodies.Add(rigidBody);
                         }
 
-                        foreach (PhysicsRigDef.BoxShape jointbox in physicsBone.Boxes)
+                        foreach (PhysicsRigDef.BoxShape shape in physicsBone.Boxes)
                         {
-                            PhysicsRigDef.BoxShape shape = jointbox;
                             // The box centre is the transformed origin, so it reduces to the
                             // shape's translation.
                             Vector3 p0 = Vector3.Zero;
                             p0 = p0 * shape.transform.Scale;
                             p0 = shape.transform.Rotation * p0;
                             p0 = p0 + shape.transform.Translation;
-                            Vector3 extents = shape.extents;
                             // The rotated half extents can come out negative; taking absolute
                             // values keeps a valid axis-aligned size.
-                            extents = shape.transform.Rotation * shape.extents;
+                            Vector3 extents = shape.transform.Rotation * shape.extents;
                             extents.X = GameMath.Abs(extents.X);
                             extents.Y = GameMath.Abs(extents.Y);
                             extents.Z = GameMath.Abs(extents.Z);
