@@ -91,10 +91,10 @@ namespace Ixtarex.Engine
         public static CharacterDef CreateCharacterDef(string filePath)
         {
             var dir = System.IO.Path.GetDirectoryName(filePath);
-            byte[] bundel = AssetStream.ReadAllBytes(filePath);
-            using (PinnedPointer bundlePointer = new PinnedPointer(bundel))
+            byte[] bundle = AssetStream.ReadAllBytes(filePath);
+            using (PinnedPointer bundlePointer = new PinnedPointer(bundle))
             {
-               var ptr = CreateCharacterDef_private(bundlePointer, bundel.Length, filePath); 
+               var ptr = CreateCharacterDef_private(bundlePointer, bundle.Length, filePath); 
                 if (ptr != IntPtr.Zero)
                 {
                     var def = new CharacterDef(ptr);

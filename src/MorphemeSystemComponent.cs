@@ -207,7 +207,7 @@ namespace Ixtarex.Engine
             // Call overriden OnUpdate
             if (MorphemeComponent.MorphemeUseMultithreading)
             {
-                var currTaks = new List<Task>(morphemeComponents.Count);
+                var currTasks = new List<Task>(morphemeComponents.Count);
 
                 // Buckets 1 and up go to tasks, while bucket 0 runs on this thread at the same
                 // time.
@@ -216,7 +216,7 @@ namespace Ixtarex.Engine
                     if (morphemeComponents[i].Count > 0)
                     {
                         int ii = i;
-                        currTaks.Add(World.RunTask(() =>
+                        currTasks.Add(World.RunTask(() =>
                         {
                             foreach (var component in morphemeComponents[ii])
                             {
@@ -234,7 +234,7 @@ namespace Ixtarex.Engine
                     }
                 }
 
-                foreach (var task in currTaks)
+                foreach (var task in currTasks)
                 {
                     // A task that has not been scheduled yet is run inline so the Wait below
                     // cannot block forever.
@@ -248,7 +248,7 @@ namespace Ixtarex.Engine
 
                     task.Wait();
                 }
-                currTaks.Clear();
+                currTasks.Clear();
 
                 // The NotSafe and post stages run one after another on this thread, after all the
                 // threaded pre-updates have finished.
@@ -289,13 +289,13 @@ namespace Ixtarex.Engine
 
             if (MorphemeComponent.MorphemeUseMultithreading)
             {
-                var currTaks = new List<Task>(morphemeComponents.Count);
+                var currTasks = new List<Task>(morphemeComponents.Count);
                 for (int i = 1; i < morphemeComponents.Count; i++)
                 {
                     if (morphemeComponents[i].Count > 0)
                     {
                         int ii = i;
-                        currTaks.Add(World.RunTask(() =>
+                        currTasks.Add(World.RunTask(() =>
                         {
                             foreach (var component in morphemeComponents[ii])
                             {
@@ -313,7 +313,7 @@ namespace Ixtarex.Engine
                     }
                 }
 
-                foreach (var task in currTaks)
+                foreach (var task in currTasks)
                 {
                     lock (task)
                     {
